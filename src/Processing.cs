@@ -694,16 +694,16 @@ namespace ImageProcessing
                 Pixel* nextLine = pixel + processedBitmap.Width;
                 while (pixel < nextLine)
                 {
-                    // In-place version. It runs the same below-the-input test for every ratio.
-                    if (((byte)(ratio * pixel->Red)) < pixel->Red)
+                    // In-place version. As above, only a ratio above 1 can run past 255.
+                    if (ratio > 1 && ((byte)(ratio * pixel->Red)) < pixel->Red)
                         pixel->Red = 255;
                     else
                         pixel->Red = (byte)(ratio * pixel->Red);
-                    if (((byte)(ratio * pixel->Green)) < pixel->Green)
+                    if (ratio > 1 && ((byte)(ratio * pixel->Green)) < pixel->Green)
                         pixel->Green = 255;
                     else
                         pixel->Green = (byte)(ratio * pixel->Green);
-                    if (((byte)(ratio * pixel->Blue)) < pixel->Blue)
+                    if (ratio > 1 && ((byte)(ratio * pixel->Blue)) < pixel->Blue)
                         pixel->Blue = 255;
                     else
                         pixel->Blue = (byte)(ratio * pixel->Blue);

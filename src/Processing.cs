@@ -585,7 +585,7 @@ namespace ImageProcessing
                 byte* p = (byte*)(void*)Scan0;
                 byte* pSrc = (byte*)(void*)SrcScan0;
 
-                int nOffset = stride - processedBitmap.Width * 3;
+                int nOffset = stride - (processedBitmap.Width - 2) * 3;
                 int nWidth = processedBitmap.Width - 2;
                 int nHeight = processedBitmap.Height - 2;
                 int stride2 = stride * 2;

@@ -120,6 +120,29 @@ public class ProcessingTests
     }
 
     [Fact]
+    public void MatrixConvulsionWritesTheInnerPixelsOnly()
+    {
+        Bitmap original = Filled(5, 4, Color.Black);
+        for (int y = 0; y < 4; y++)
+            for (int x = 0; x < 5; x++)
+                original.SetPixel(x, y, Rgb(10 + 40 * x, 20 + 50 * y, 5 * x + y));
+        Bitmap identity = Filled(5, 4, Color.Black);
+        Run(identity, p => p.MatrixConvulsion(original, new Processing.ConvultionMatrix()));
+        for (int y = 0; y < 4; y++)
+            for (int x = 0; x < 5; x++)
+                Assert.Equal(x > 0 && x < 4 && y > 0 && y < 3 ? original.GetPixel(x, y) : Rgb(0, 0, 0), identity.GetPixel(x, y));
+
+        Bitmap dot = Filled(5, 5, Color.Black);
+        dot.SetPixel(2, 2, Rgb(160, 80, 0));
+        Bitmap gauss = Filled(5, 5, Color.Black);
+        Run(gauss, p => p.MatrixConvulsion(dot, Processing.MatrixGauss));
+        // Weights 4/16 at the centre, 2/16 beside it and 1/16 on the diagonal.
+        Assert.Equal(Rgb(40, 20, 0), gauss.GetPixel(2, 2));
+        Assert.Equal(Rgb(20, 10, 0), gauss.GetPixel(1, 2));
+        Assert.Equal(Rgb(10, 5, 0), gauss.GetPixel(3, 3));
+    }
+
+    [Fact]
     public void MidtoneScalesAndTurnsOverflowWhite()
     {
         Bitmap up = Filled(5, 3, Color.Black), down = Filled(5, 3, Color.Black);

@@ -82,8 +82,8 @@ namespace ImageProcessing
         internal void FinalizeAdjust()
         {
             // Call once, after all points are counted, to turn the maxima into extents. For
-            // example, x from 10 to 20 gives width 14, and y from 5 to 9 gives height 4.
-            this.bounds.Width = this.bounds.Width - this.bounds.X + 4;
+            // example, x from 10 to 20 gives width 10, and y from 5 to 9 gives height 4.
+            this.bounds.Width = this.bounds.Width - this.bounds.X;
             this.bounds.Height = this.bounds.Height - this.bounds.Y;
         }
     }

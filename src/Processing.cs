@@ -927,7 +927,6 @@ namespace ImageProcessing
             Pixel* start1 = GetPixel(start, i, j);
             LinkedList<Point> points = new LinkedList<Point>();
             points.AddFirst(new Point(i, j));
-            ans.Count++;
             while (points.Count > 0)
             {
                 Point ps = points.First.Value;

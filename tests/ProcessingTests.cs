@@ -193,6 +193,34 @@ public class ProcessingTests
     }
 
     [Fact]
+    public void GetBlobsPaintsAndMeasuresEachRegion()
+    {
+        // A tall white block, 2 x 6, and a wide grey one, 6 x 3, whose middle row has two red pixels.
+        Bitmap bitmap = Filled(11, 8, Color.Black);
+        for (int y = 1; y <= 6; y++)
+            for (int x = 1; x <= 2; x++)
+                bitmap.SetPixel(x, y, Rgb(255, 255, 255));
+        for (int y = 2; y <= 4; y++)
+            for (int x = 4; x <= 9; x++)
+                bitmap.SetPixel(x, y, Rgb(230, 230, 230));
+        bitmap.SetPixel(6, 3, Rgb(200, 0, 0));
+        bitmap.SetPixel(8, 3, Rgb(200, 0, 0));
+        List<Blob> blobs = null;
+        Blob biggest = null;
+        Run(bitmap, p => biggest = p.GetBiggestBlob(blobs = p.GetBlobs(200, 255)));
+        Assert.Equal(2, blobs.Count);
+        Assert.Equal(12, blobs[0].Count);
+        Assert.Equal(new Rectangle(1, 1, 1, 5), blobs[0].Bounds);
+        Assert.Equal(16, blobs[1].Count);
+        Assert.Equal(new Rectangle(4, 2, 5, 2), blobs[1].Bounds);
+        Assert.Same(blobs[1], biggest);
+        Assert.NotEqual(blobs[0].BlobColor.ToArgb(), blobs[1].BlobColor.ToArgb());
+        Assert.Equal(blobs[0].BlobColor.ToArgb(), bitmap.GetPixel(2, 6).ToArgb());
+        Assert.Equal(blobs[1].BlobColor.ToArgb(), bitmap.GetPixel(9, 4).ToArgb());
+        Assert.Equal(Rgb(0, 0, 0), bitmap.GetPixel(6, 3));
+    }
+
+    [Fact]
     public void KeepBlobCutsTheBiggestBlobOutWithItsHoleFilled()
     {
         // A grey ring with a brown hole, and a single grey pixel apart from it.

@@ -1164,8 +1164,8 @@ namespace ImageProcessing
             original.UnlockBits(bitmapOriginalData);
         }
         /// <summary>
-        /// Pixels whose distance to oldBitmap is at least maxAllowedDistance become white and are
-        /// counted; the rest become black. If an exception occurs during the scan, the count
+        /// Pixels whose distance to oldBitmap is greater than maxAllowedDistance become white and
+        /// are counted; the rest become black. If an exception occurs during the scan, the count
         /// reached so far is returned.
         /// </summary>
         public int CompareModify(Bitmap oldBitmap, int maxAllowedDistance)
@@ -1186,7 +1186,7 @@ namespace ImageProcessing
                         int green = pixel->Green - pixelOld->Green;
                         int blue = pixel->Blue - pixelOld->Blue;
                         int distance = vectorSqrt[red * red + green * green + blue * blue];
-                        if (distance >= maxAllowedDistance)
+                        if (distance > maxAllowedDistance)
                         {
                             pixel->Blue = pixel->Green = pixel->Red = 255;
                             ++cnt;
@@ -1225,8 +1225,7 @@ namespace ImageProcessing
                     int green = pixel->Green - pixelOld->Green;
                     int blue = pixel->Blue - pixelOld->Blue;
                     int distance = vectorSqrt[red * red + green * green + blue * blue];
-                    // Counts only distances strictly greater than the limit, while CompareModify
-                    // also counts distances equal to it.
+                    // Counts only distances strictly greater than the limit, as CompareModify does.
                     if (distance > maxAllowedDistance)
                         ++cnt;
                     ++pixel; ++pixelOld;

@@ -245,6 +245,30 @@ public class ProcessingTests
     }
 
     [Fact]
+    public void CompareCountsOnlyPixelsBeyondTheLimit()
+    {
+        Bitmap old = Filled(5, 3, Rgb(100, 100, 100));
+        Bitmap bitmap = Filled(5, 3, Rgb(100, 100, 100));
+        bitmap.SetPixel(0, 0, Rgb(103, 104, 100));
+        bitmap.SetPixel(2, 1, Rgb(130, 140, 100));
+        bitmap.SetPixel(4, 2, Rgb(100, 100, 106));
+        int sum = 0, beyond = 0, modified = 0;
+        Run(bitmap, p =>
+        {
+            sum = p.CompareForSum(old);
+            beyond = p.CompareForSum(old, 5);
+            modified = p.CompareModify(old, 5);
+        });
+        Assert.Equal(5 + 50 + 6, sum);
+        Assert.Equal(2, beyond);
+        Assert.Equal(2, modified);
+        Assert.Equal(Rgb(0, 0, 0), bitmap.GetPixel(0, 0));
+        Assert.Equal(Rgb(255, 255, 255), bitmap.GetPixel(2, 1));
+        Assert.Equal(Rgb(255, 255, 255), bitmap.GetPixel(4, 2));
+        Assert.Equal(Rgb(0, 0, 0), bitmap.GetPixel(1, 1));
+    }
+
+    [Fact]
     public void FindExactSubImageGivesRowThenColumn()
     {
         Bitmap bitmap = Filled(7, 4, Color.Black);

@@ -654,14 +654,13 @@ namespace ImageProcessing
                     Pixel* nextLine = pixel + processedBitmap.Width;
                     while (pixel < nextLine)
                     {
-                        // When ratio is above 1, a product that comes out below the input is
-                        // treated as having run past 255, and the channel is set to 255.
+                        // When ratio is above 1, a product past 255 sets the channel to 255.
                         byte val = (byte)(ratio * pixelOriginal->Red);
-                        pixel->Red = val < pixelOriginal->Red ? (byte)255 : val;
+                        pixel->Red = ratio * pixelOriginal->Red > 255 ? (byte)255 : val;
                         val = (byte)(ratio * pixelOriginal->Green);
-                        pixel->Green = val < pixelOriginal->Green ? (byte)255 : val;
+                        pixel->Green = ratio * pixelOriginal->Green > 255 ? (byte)255 : val;
                         val = (byte)(ratio * pixelOriginal->Blue);
-                        pixel->Blue = val < pixelOriginal->Blue ? (byte)255 : val;
+                        pixel->Blue = ratio * pixelOriginal->Blue > 255 ? (byte)255 : val;
                         ++pixel; ++pixelOriginal;
                     }
                     pixel = (Pixel*)(((byte*)pixel) + emptySpace);
@@ -694,16 +693,16 @@ namespace ImageProcessing
                 Pixel* nextLine = pixel + processedBitmap.Width;
                 while (pixel < nextLine)
                 {
-                    // In-place version. As above, only a ratio above 1 can run past 255.
-                    if (ratio > 1 && ((byte)(ratio * pixel->Red)) < pixel->Red)
+                    // In-place version. As above, a product past 255 sets the channel to 255.
+                    if (ratio * pixel->Red > 255)
                         pixel->Red = 255;
                     else
                         pixel->Red = (byte)(ratio * pixel->Red);
-                    if (ratio > 1 && ((byte)(ratio * pixel->Green)) < pixel->Green)
+                    if (ratio * pixel->Green > 255)
                         pixel->Green = 255;
                     else
                         pixel->Green = (byte)(ratio * pixel->Green);
-                    if (ratio > 1 && ((byte)(ratio * pixel->Blue)) < pixel->Blue)
+                    if (ratio * pixel->Blue > 255)
                         pixel->Blue = 255;
                     else
                         pixel->Blue = (byte)(ratio * pixel->Blue);

@@ -155,6 +155,12 @@ public class ProcessingTests
         Assert.Equal(Rgb(50, 100, 0), down.GetPixel(4, 2));
         Assert.Equal(Rgb(200, 255, 0), upInPlace.GetPixel(4, 2));
         Assert.Equal(Rgb(50, 100, 0), downInPlace.GetPixel(4, 2));
+        // Above a ratio of 2 a product past 255 can wrap to a byte above the input: 3 * 150 = 450.
+        Bitmap triple = Filled(5, 3, Color.Black), tripleInPlace = Filled(5, 3, Rgb(150, 50, 0));
+        Run(triple, p => p.Midtone(Filled(5, 3, Rgb(150, 50, 0)), 3));
+        Run(tripleInPlace, p => p.Midtone(3));
+        Assert.Equal(Rgb(255, 150, 0), triple.GetPixel(4, 2));
+        Assert.Equal(Rgb(255, 150, 0), tripleInPlace.GetPixel(4, 2));
     }
 
     [Fact]

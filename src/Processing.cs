@@ -320,15 +320,15 @@ namespace ImageProcessing
                 Pixel* nextLine = pixel + processedBitmap.Width - 1;
                 while (pixel < nextLine)
                 {
-                    int sqrt = pixel[1].Red - pixel->Red;
-                    int sqrt2 = pixel[1].Green - pixel->Green;
-                    int sqrt3 = pixel[1].Blue - pixel->Blue;
-                    int distance = vectorSqrt[sqrt * sqrt + sqrt2 * sqrt2 + sqrt3 * sqrt3];
+                    int red = pixel[1].Red - pixel->Red;
+                    int green = pixel[1].Green - pixel->Green;
+                    int blue = pixel[1].Blue - pixel->Blue;
+                    int distance = vectorSqrt[red * red + green * green + blue * blue];
 
-                    sqrt = pixelBelow->Red - pixel->Red;
-                    sqrt2 = pixelBelow->Green - pixel->Green;
-                    sqrt3 = pixelBelow->Blue - pixel->Blue;
-                    int distance2 = vectorSqrt[sqrt * sqrt + sqrt2 * sqrt2 + sqrt3 * sqrt3];
+                    red = pixelBelow->Red - pixel->Red;
+                    green = pixelBelow->Green - pixel->Green;
+                    blue = pixelBelow->Blue - pixel->Blue;
+                    int distance2 = vectorSqrt[red * red + green * green + blue * blue];
 
 
                     if (distance2 < value && distance < value)

@@ -177,18 +177,18 @@ namespace ImageProcessing
           return img.LockBits(new Rectangle(Point.Empty, img.Size), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
         }
 
-        private Pixel* GetPixel(byte* start, int line, int colon)
+        private Pixel* GetPixel(byte* start, int line, int column)
         {
-            Pixel* newPixel = (Pixel*)(start + (3 * processedBitmap.Width + emptySpace) * line + 3 * colon);
+            Pixel* newPixel = (Pixel*)(start + (3 * processedBitmap.Width + emptySpace) * line + 3 * column);
             return newPixel;
         }
 
         /// <summary>
         /// Same as the overload above, but for a bitmap with a different width and row padding.
         /// </summary>
-        private Pixel* GetPixel(byte* start, int line, int colon, int newWidth, int emptySpace)
+        private Pixel* GetPixel(byte* start, int line, int column, int newWidth, int emptySpace)
         {
-            Pixel* newPixel = (Pixel*)(start + (3 * newWidth + emptySpace) * line + 3 * colon);
+            Pixel* newPixel = (Pixel*)(start + (3 * newWidth + emptySpace) * line + 3 * column);
             return newPixel;
         }
 
@@ -802,7 +802,7 @@ namespace ImageProcessing
 
                 for (int line = 0; line < nHeight; ++line)
                 {
-                    for (int colon = 0; colon < nWidth; ++colon)
+                    for (int column = 0; column < nWidth; ++column)
                     {
                         float nRedValue = 0;
                         float nGreenValue = 0;
@@ -812,7 +812,7 @@ namespace ImageProcessing
                         Pixel* pixel;
                         if (line > 0)
                         {
-                            pixel = GetPixel(pSrc, line - 1, colon);
+                            pixel = GetPixel(pSrc, line - 1, column);
                             nRedValue += pixel->Red;
                             nGreenValue += pixel->Green;
                             nBlueValue += pixel->Blue;
@@ -820,30 +820,30 @@ namespace ImageProcessing
                         }
                         if (line < nHeight - 1)
                         {
-                            pixel = GetPixel(pSrc, line + 1, colon);
+                            pixel = GetPixel(pSrc, line + 1, column);
                             nRedValue += pixel->Red;
                             nGreenValue += pixel->Green;
                             nBlueValue += pixel->Blue;
                             weight++;
                         }
-                        if (colon > 0)
+                        if (column > 0)
                         {
-                            pixel = GetPixel(pSrc, line, colon - 1);
+                            pixel = GetPixel(pSrc, line, column - 1);
                             nRedValue += pixel->Red;
                             nGreenValue += pixel->Green;
                             nBlueValue += pixel->Blue;
                             weight++;
                         }
-                        if (colon < nWidth - 1)
+                        if (column < nWidth - 1)
                         {
-                            pixel = GetPixel(pSrc, line, colon + 1);
+                            pixel = GetPixel(pSrc, line, column + 1);
                             nRedValue += pixel->Red;
                             nGreenValue += pixel->Green;
                             nBlueValue += pixel->Blue;
                             weight++;
                         }
 
-                        Pixel* pixelOriginal = GetPixel(pSrc, line, colon);
+                        Pixel* pixelOriginal = GetPixel(pSrc, line, column);
                         // Example: own value 100 with a neighbour mean of 200 gives (100 + 600) /
                         // 4 = 175.
                         nRedValue = (pixelOriginal->Red + nRedValue / weight * 3) / 4;
@@ -852,7 +852,7 @@ namespace ImageProcessing
                         nRedValue = nRedValue > 255 ? 255 : nRedValue;
                         nGreenValue = nGreenValue > 255 ? 255 : nGreenValue;
                         nBlueValue = nBlueValue > 255 ? 255 : nBlueValue;
-                        pixel = GetPixel(p, line, colon);
+                        pixel = GetPixel(p, line, column);
                         pixel->Red = (byte)(nRedValue);
                         pixel->Green = (byte)(nGreenValue);
                         pixel->Blue = (byte)(nBlueValue);
@@ -871,11 +871,11 @@ namespace ImageProcessing
         {
             KeepGrayRange(r1, r2);
             // The outer rows and columns are forced to black so no blob touches the image edge.
-            for (int colon = 0; colon < processedBitmap.Width; ++colon)
+            for (int column = 0; column < processedBitmap.Width; ++column)
             {
-                Pixel* pixel = GetPixel(start, 0, colon);
+                Pixel* pixel = GetPixel(start, 0, column);
                 pixel->Blue = pixel->Green = pixel->Red = 0;
-                pixel = GetPixel(start, processedBitmap.Height - 1, colon);
+                pixel = GetPixel(start, processedBitmap.Height - 1, column);
                 pixel->Blue = pixel->Green = pixel->Red = 0;
             }
 
@@ -893,9 +893,9 @@ namespace ImageProcessing
             int index = 37;
             //extra pixels used to avoid out of bounds
             for (int line = 1; line < processedBitmap.Height - 1; line++)
-                for (int colon = 1; colon < processedBitmap.Width - 1; colon++)
+                for (int column = 1; column < processedBitmap.Width - 1; column++)
                 {
-                    Pixel* pixel = GetPixel(start, line, colon);
+                    Pixel* pixel = GetPixel(start, line, column);
                     // Only unvisited white pixels start a blob. CalculateBlob repaints its whole
                     // region in the new colour, so the scan never starts the same region twice.
                     if (pixel->Red == pixel->Green && pixel->Red == 255 && pixel->Green == 255 && pixel->Blue == 255)
@@ -905,7 +905,7 @@ namespace ImageProcessing
                         pixel->Green = c.G;
                         pixel->Blue = c.B;
                         // 765 is 3 * 255, the channel sum of white.
-                        Blob blob = CalculateBlob(line, colon, 765);
+                        Blob blob = CalculateBlob(line, column, 765);
                         blob.FinalizeAdjust();
                         blob.BlobColor = c;
                         rez.Add(blob);
@@ -1289,16 +1289,16 @@ namespace ImageProcessing
             for (int line = 0; line < processedBitmap.Height - bitmapToFind.Height + 1; line++)
             {
                 int differ = 0;
-                int colon = 0;
-                for (colon = 0; colon < bitmapToFind.Width; colon++)
+                int column = 0;
+                for (column = 0; column < bitmapToFind.Width; column++)
                 {
-                    Pixel* pixel = GetPixel(start, line, colon);
+                    Pixel* pixel = GetPixel(start, line, column);
                     differ += pixel->Red + pixel->Green + pixel->Blue;
                 }
-                // After the loop, colon is the template width. Subtracting one makes colon the
-                // rightmost column of the current window, which covers columns colon - Width + 1
-                // through colon.
-                colon -= 1;
+                // After the loop, column is the template width. Subtracting one makes column the
+                // rightmost column of the current window, which covers columns column - Width + 1
+                // through column.
+                column -= 1;
 
                 while (true)
                 {
@@ -1314,7 +1314,7 @@ namespace ImageProcessing
                             for (int c = 0; c < bitmapToFind.Width; c++)//Pixels
                             {
                                 Pixel* pixel1 = GetPixel(bitmapToFindStart, l, c, bitmapToFind.Width, tfEmptySpace);
-                                Pixel* pixel2 = GetPixel(start, line + l, colon + 1 - bitmapToFind.Width + c);
+                                Pixel* pixel2 = GetPixel(start, line + l, column + 1 - bitmapToFind.Width + c);
                                 if (pixel1->Red != pixel2->Red || pixel1->Green != pixel2->Green || pixel1->Blue != pixel2->Blue)
                                 {
                                     found2 = false; break;
@@ -1331,20 +1331,20 @@ namespace ImageProcessing
                             bitmapToFind.UnlockBits(bitmapToFindData);
                             // X holds the row and Y holds the left column of the match, not the
                             // other way round.
-                            return new Point(line, colon + 1 - bitmapToFind.Width);
+                            return new Point(line, column + 1 - bitmapToFind.Width);
                         }
                     }
                     // Slides the window one column right: the new right column's sum is added and
                     // the sum of the column that drops out on the left is taken away. For example,
-                    // with width 3 and colon moving to 5, column 2 leaves and column 5 enters.
-                    colon += 1;
+                    // with width 3 and column moving to 5, column 2 leaves and column 5 enters.
+                    column += 1;
 
                     // The loop ends when the window's right edge would pass the last column.
-                    if (colon < processedBitmap.Width)
+                    if (column < processedBitmap.Width)
                     {
-                        Pixel* pixel1 = GetPixel(start, line, colon - bitmapToFind.Width);
+                        Pixel* pixel1 = GetPixel(start, line, column - bitmapToFind.Width);
                         differ -= pixel1->Red + pixel1->Green + pixel1->Blue;
-                        Pixel* pixel2 = GetPixel(start, line, colon);
+                        Pixel* pixel2 = GetPixel(start, line, column);
                         differ += pixel2->Red + pixel2->Green + pixel2->Blue;
                     }
                     else break;

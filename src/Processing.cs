@@ -157,7 +157,7 @@ namespace ImageProcessing
             }
             // end points at the last byte of the image data. The row loops below stop once the
             // pixel pointer reaches it.
-            end = (byte*)(start + (bitmapData.Height * (bitmapData.Width * 3 + emptySpace))) - 1;
+            end = start + bitmapData.Height * (bitmapData.Width * 3 + emptySpace) - 1;
 
         }
         /// <summary>
@@ -312,7 +312,7 @@ namespace ImageProcessing
         public void EdgeDetection(int value)
         {
             Pixel* pixel = (Pixel*)start;
-            Pixel* pixelBelow = (Pixel*)(((byte*)(start + 3 * processedBitmap.Width)) + emptySpace);
+            Pixel* pixelBelow = (Pixel*)(start + 3 * processedBitmap.Width + emptySpace);
             while (pixelBelow < end)
             {
                 // Stops one short of the row end, because pixel[1] would otherwise read past the
@@ -574,7 +574,7 @@ namespace ImageProcessing
         /// </summary>
         public void MatrixConvulsion(Bitmap original, ConvultionMatrix convultionMatrix)
         {
-            ConvultionMatrix m = (ConvultionMatrix)(convultionMatrix);
+            ConvultionMatrix m = convultionMatrix;
             BitmapData bmData = original.LockBits(new Rectangle(0, 0, original.Width, original.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
             int stride = bitmapData.Stride;
             System.IntPtr Scan0 = bitmapData.Scan0;

@@ -179,8 +179,7 @@ namespace ImageProcessing
 
         private Pixel* GetPixel(byte* start, int line, int column)
         {
-            Pixel* newPixel = (Pixel*)(start + (3 * processedBitmap.Width + emptySpace) * line + 3 * column);
-            return newPixel;
+            return (Pixel*)(start + (3 * processedBitmap.Width + emptySpace) * line + 3 * column);
         }
 
         /// <summary>
@@ -188,8 +187,7 @@ namespace ImageProcessing
         /// </summary>
         private Pixel* GetPixel(byte* start, int line, int column, int newWidth, int emptySpace)
         {
-            Pixel* newPixel = (Pixel*)(start + (3 * newWidth + emptySpace) * line + 3 * column);
-            return newPixel;
+            return (Pixel*)(start + (3 * newWidth + emptySpace) * line + 3 * column);
         }
 
         /// <summary>
@@ -250,8 +248,7 @@ namespace ImageProcessing
                 Pixel* nextLine = pixel + processedBitmap.Width;
                 while (pixel < nextLine)
                 {
-                    byte value;
-                    pixel->Blue = pixel->Green = pixel->Red = value = vectorMakeGray[pixel->Red + pixel->Green + pixel->Blue];
+                    pixel->Blue = pixel->Green = pixel->Red = vectorMakeGray[pixel->Red + pixel->Green + pixel->Blue];
                     ++pixel;
                 }
                 pixel = (Pixel*)(((byte*)pixel) + emptySpace);
@@ -577,13 +574,11 @@ namespace ImageProcessing
             ConvultionMatrix m = convultionMatrix;
             BitmapData bmData = original.LockBits(new Rectangle(0, 0, original.Width, original.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
             int stride = bitmapData.Stride;
-            System.IntPtr Scan0 = bitmapData.Scan0;
-            System.IntPtr SrcScan0 = bmData.Scan0;
 
             unsafe
             {
-                byte* p = (byte*)(void*)Scan0;
-                byte* pSrc = (byte*)(void*)SrcScan0;
+                byte* p = (byte*)(void*)bitmapData.Scan0;
+                byte* pSrc = (byte*)(void*)bmData.Scan0;
 
                 int nOffset = stride - (processedBitmap.Width - 2) * 3;
                 int nWidth = processedBitmap.Width - 2;
@@ -655,12 +650,9 @@ namespace ImageProcessing
                     while (pixel < nextLine)
                     {
                         // When ratio is above 1, a product past 255 sets the channel to 255.
-                        byte val = (byte)(ratio * pixelOriginal->Red);
-                        pixel->Red = ratio * pixelOriginal->Red > 255 ? (byte)255 : val;
-                        val = (byte)(ratio * pixelOriginal->Green);
-                        pixel->Green = ratio * pixelOriginal->Green > 255 ? (byte)255 : val;
-                        val = (byte)(ratio * pixelOriginal->Blue);
-                        pixel->Blue = ratio * pixelOriginal->Blue > 255 ? (byte)255 : val;
+                        pixel->Red = ratio * pixelOriginal->Red > 255 ? (byte)255 : (byte)(ratio * pixelOriginal->Red);
+                        pixel->Green = ratio * pixelOriginal->Green > 255 ? (byte)255 : (byte)(ratio * pixelOriginal->Green);
+                        pixel->Blue = ratio * pixelOriginal->Blue > 255 ? (byte)255 : (byte)(ratio * pixelOriginal->Blue);
                         ++pixel; ++pixelOriginal;
                     }
                     pixel = (Pixel*)(((byte*)pixel) + emptySpace);
@@ -725,16 +717,15 @@ namespace ImageProcessing
                 Pixel* nextLine = pixel + processedBitmap.Width;
                 while (pixel < nextLine)
                 {
-                    byte val;
                     if (pixel->Red > pixel->Green)
                         if (pixel->Red > pixel->Blue)
-                            pixel->Green = pixel->Blue = val = 0;
+                            pixel->Green = pixel->Blue = 0;
                         else
-                            pixel->Red = pixel->Green = val = 0;
+                            pixel->Red = pixel->Green = 0;
                     else if (pixel->Green > pixel->Blue)
-                        pixel->Red = pixel->Blue = val = 0;
+                        pixel->Red = pixel->Blue = 0;
                     else
-                        pixel->Red = pixel->Green = val = 0;
+                        pixel->Red = pixel->Green = 0;
                     ++pixel;
                 }
                 pixel = (Pixel*)(((byte*)pixel) + emptySpace);
@@ -788,15 +779,11 @@ namespace ImageProcessing
         public void BogSoftBlurr(Bitmap original)
         {
             BitmapData bmData = original.LockBits(new Rectangle(0, 0, original.Width, original.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
-            int stride = bitmapData.Stride;
-            System.IntPtr Scan0 = bitmapData.Scan0;
-            System.IntPtr SrcScan0 = bmData.Scan0;
 
             unsafe
             {
-                byte* p = (byte*)(void*)Scan0;
-                byte* pSrc = (byte*)(void*)SrcScan0;
-                int nOffset = stride - processedBitmap.Width * 3;
+                byte* p = (byte*)(void*)bitmapData.Scan0;
+                byte* pSrc = (byte*)(void*)bmData.Scan0;
                 int nWidth = processedBitmap.Width;
                 int nHeight = processedBitmap.Height;
 

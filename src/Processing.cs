@@ -877,7 +877,7 @@ namespace ImageProcessing
             List<Blob> rez = new List<Blob>();
             // Shared across all blobs, so each call to GetDifferentColor moves on to the next
             // colour.
-            int index = 37;
+            int index = (int)KnownColor.Blue;
             //extra pixels used to avoid out of bounds
             for (int line = 1; line < processedBitmap.Height - 1; line++)
                 for (int column = 1; column < processedBitmap.Width - 1; column++)
@@ -1036,9 +1036,9 @@ namespace ImageProcessing
             }
         }
         /// <summary>
-        /// Steps through KnownColor values from index, wrapping to 0 after 174. It skips colours
-        /// whose RGB is pure black or pure white, because those mark background and unlabelled
-        /// pixels. If FromKnownColor throws, Red is used for that step.
+        /// Steps through KnownColor values from index, wrapping to 0 after MenuHighlight. It skips
+        /// colours whose RGB is pure black or pure white, because those mark background and
+        /// unlabelled pixels. If FromKnownColor throws, Red is used for that step.
         /// </summary>
         private Color GetDifferentColor(ref int index)
         {
@@ -1054,7 +1054,7 @@ namespace ImageProcessing
                 finally
                 {
                     ++index;
-                    if (index > 174)
+                    if (index > (int)KnownColor.MenuHighlight)
                         index = 0;
                 }
                 if ((rez.R == 0 && rez.G == 0 && rez.B == 0) || (rez.R == 255 && rez.G == 255 && rez.B == 255))
